@@ -153,7 +153,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 // also treated as a failure.
                 if (HeadTop.Y == 0 || HeadLeft == 0 || HeadRight == 0)
                 {
-                    HandleError(Calbevex.BELVIZA.i10n.Strings.AutoCropCannotFindHead);
+                    HandleError(Strings.AutoCropCannotFindHead);
                     return null;
                 }
 
@@ -177,7 +177,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 {
                     // A crop may run off the AOI edge only by up to MaxAsymPct of head width;
                     // beyond that it would be clipped too unevenly to stay balanced.
-                    HandleError(Calbevex.BELVIZA.i10n.Strings.AutoCropExceedsMaxAsym);
+                    HandleError(Strings.AutoCropExceedsMaxAsym);
                     return null;
                 }
 
@@ -189,7 +189,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 // Same off-edge limit as on the left, measured past the AOI width.
                 if (right > AoiImageRect.Width && right - AoiImageRect.Width > headRect.Width * MaxAsymPct / 100)
                 {
-                    HandleError(Calbevex.BELVIZA.i10n.Strings.AutoCropExceedsMaxAsym);
+                    HandleError(Strings.AutoCropExceedsMaxAsym);
                     return null;
                 }
 

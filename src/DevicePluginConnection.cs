@@ -445,7 +445,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 
                 DevicePluginServer.GetPluginManager().GetPluginContainer.Initialize();
 
-                if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.ERROR)
+                if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
                 {
                     return PluginServiceMessage.CreateMsg(PluginCmd.INITIALIZE, PluginStatus.OK);
                 }
@@ -488,7 +488,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 }
                
                 // Checks the state of plugin
-                if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.ERROR)
+                if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
                 {
                     return PluginServiceMessage.CreateMsg(PluginCmd.START, PluginStatus.OK,
                         Language.GetString("PluginStarted"));
@@ -522,7 +522,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                     Language.GetString("NoPlugin"));
             }
 
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.RUNNING)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Started)
             {
                 return PluginServiceMessage.CreateMsg(PluginCmd.VALIDATE, PluginStatus.NOK, 
                     Language.GetString("PluginNotStarted"));
@@ -539,7 +539,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 }
             }
 
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.ERROR)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 return PluginServiceMessage.CreateMsg(PluginCmd.VALIDATE, PluginStatus.OK, image);
             }
@@ -596,7 +596,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             }
 
             if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State ==
-                         DCCI.Device.Api.Status.States.SUCCESS)
+                         DCCI.Device.Api.Status.States.Ready)
             {
                 DevicePluginServer.GetPluginManager().GetPluginContainer.Stop();
 
@@ -671,7 +671,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 
             // Check for the current plugin status
             if (properties != null &&
-                DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.ERROR)
+                DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 return PluginServiceMessage.CreateMsg(PluginCmd.PROPERTY_REQUEST, PluginStatus.OK, properties);
             }
@@ -699,7 +699,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             DevicePluginServer.GetPluginManager().GetPluginContainer.setPluginProperties(pluginServiceMessage.Message);
 
             // Check for the current plugin status
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != Status.States.ERROR)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != Status.States.Error)
             {
                 // Send the response
                 return PluginServiceMessage.CreateMsg(PluginCmd.PROPERTY_RESPONSE, PluginStatus.OK);

@@ -169,7 +169,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             {
                 if (_capturePlugin == null)
                 {
-                    PluginStatus = new Status(Status.States.Failure, SR.GetString("GetPropError"), null, "FF");
+                    PluginStatus = new Status(Status.States.Error, SR.GetString("GetPropError"), null, "FF");
                     return null;
                 }
 
@@ -205,7 +205,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             }
             catch (Exception ex)
             {
-                PluginStatus = new Status(Status.States.Failure, string.Format(Strings.UnexpectedGetPropsError, ex.Message), ex.StackTrace, "FF");
+                PluginStatus = new Status(Status.States.Error, string.Format(Strings.UnexpectedGetPropsError, ex.Message), ex.StackTrace, "FF");
                 Log.WriteError(ex);
             }
             return null;
@@ -237,7 +237,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             {
                 if (_capturePlugin == null)
                 {
-                    PluginStatus = new Status(Status.States.Failure, SR.GetString("GetPropError"), null, "FF");
+                    PluginStatus = new Status(Status.States.Error, SR.GetString("GetPropError"), null, "FF");
                     return null;
                 }
 
@@ -269,7 +269,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             catch (Exception ex)
             {
 
-                PluginStatus = new Status(Status.States.Failure, string.Format(Strings.UnexpectedGetPropsError, ex.Message), ex.StackTrace, "FF");
+                PluginStatus = new Status(Status.States.Error, string.Format(Strings.UnexpectedGetPropsError, ex.Message), ex.StackTrace, "FF");
                 Log.WriteError(ex);
             }
             return null;
@@ -301,7 +301,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 // Get device plugin properties
                 if (_capturePlugin == null)
                 {
-                    PluginStatus = new Status(Status.States.Failure, SR.GetString("SetPropError"), null, "FF");
+                    PluginStatus = new Status(Status.States.Error, SR.GetString("SetPropError"), null, "FF");
                     return;
                 }
 
@@ -329,7 +329,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             }
             catch (Exception ex)
             {
-                PluginStatus = new Status(Status.States.Failure, string.Format(SR.GetString("UnexpectedSetPropsError"), ex.Message), ex.StackTrace, "FF");
+                PluginStatus = new Status(Status.States.Error, string.Format(SR.GetString("UnexpectedSetPropsError"), ex.Message), ex.StackTrace, "FF");
                 Log.WriteError(ex);
             }
 
@@ -361,7 +361,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 // Get device plugin properties
                 if (_capturePlugin == null)
                 {
-                    PluginStatus = new Status(Status.States.Failure, SR.GetString("SetPropError"), null, "FF");
+                    PluginStatus = new Status(Status.States.Error, SR.GetString("SetPropError"), null, "FF");
                     return;
                 }
 
@@ -394,7 +394,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             }
             catch (Exception ex)
             {
-                PluginStatus = new Status(Status.States.Failure, string.Format(SR.GetString("UnexpectedSetPropsError"), ex.Message), ex.StackTrace, "FF");
+                PluginStatus = new Status(Status.States.Error, string.Format(SR.GetString("UnexpectedSetPropsError"), ex.Message), ex.StackTrace, "FF");
                 Log.WriteError(ex);
                 
             }

@@ -72,27 +72,27 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 {
                     switch (type)
                     {
-                        case DevType.PHOTO:
+                        case DevType.Photo:
                             _pluginContainer = new Calbevex.BELVIZA.DevicePluginService.Photo(capture);
                             break;
 
-                        case DevType.FLATBED:
+                        case DevType.Document:
                             _pluginContainer = new Calbevex.BELVIZA.DevicePluginService.Document(capture);
                             break;
 
-                        case DevType.SIGNATURE:
+                        case DevType.Signature:
                             _pluginContainer = new Calbevex.BELVIZA.DevicePluginService.Signature(capture);
                             break;
 
-                        case DevType.MAGSTRIPE:
+                        case DevType.MagStripe:
                             _pluginContainer = new Calbevex.BELVIZA.DevicePluginService.MagStripe(capture);
                             break;
 
-                        case DevType.PINPAD:
+                        case DevType.PinPad:
                             _pluginContainer = new Calbevex.BELVIZA.DevicePluginService.PinPad(capture);
                             break;
 
-                        case DevType.FINGERPRINT:
+                        case DevType.FingerprintCapture:
                             _pluginContainer = new Calbevex.BELVIZA.DevicePluginService.FingerprintCapture(capture);
                             break;
 

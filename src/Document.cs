@@ -1,4 +1,4 @@
-using Calbevex.BELVIZA.ALTARIO.Device.Api;
+using Calbevex.BELVIZA.DCCI.Device.Api;
 using Calbevex.BELVIZA.Utilities;
 using System;
 using System.Collections.Generic;

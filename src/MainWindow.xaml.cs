@@ -123,7 +123,8 @@ namespace Calbevex.BELVIZA.DevicePluginService
         /// </summary>
         private void GetProductKeys(CancellationToken ctpk)
         {
-            RefreshProductKeysOnReconnect();
+            // The reconnect loop never ends, so it runs beside the polling loop below.
+            Task.Factory.StartNew(RefreshProductKeysOnReconnect, TaskCreationOptions.LongRunning);
             TimeSpan ts = new TimeSpan(0, 2, 0);
             if (LicenseCache.Enabled)
             {
@@ -231,7 +232,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
         {
             try
             {
-                string protocol = AppConfig.AppConfigHelper.GetProtocolFromAddress();
+                string protocol = GetProtocolFromAddress();
                 _licenseMode = AppConfig.AppConfigHelper.GetLicenseMode();
                 // Only a plain HTTP install in MA mode runs without a required licence. HTTPS
                 // installs and other modes keep the licence requirement.
@@ -659,9 +660,20 @@ namespace Calbevex.BELVIZA.DevicePluginService
             Log.WriteError(this.GetType() + " - Uncaught Thread Exception" + Environment.NewLine + ex.Message + Environment.NewLine);
         }
 
+        /// <summary>
+        /// WM_WTSSESSION_CHANGE reaches WndProc only when the window is registered for session
+        /// notifications of its own session (NOTIFY_FOR_THIS_SESSION, 0).
+        /// </summary>
         protected override void OnSourceInitialized(EventArgs e)
         {
+            base.OnSourceInitialized(e);
+            var source = System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle);
+            source.AddHook(WndProc);
+            WTSRegisterSessionNotification(source.Handle, 0);
         }
+
+        [System.Runtime.InteropServices.DllImport("wtsapi32.dll")]
+        private static extern bool WTSRegisterSessionNotification(IntPtr hWnd, int dwFlags);
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {

@@ -145,8 +145,9 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
                 // list keeps growing for the life of the process.
                 template.MessageConverters.Add(new DataContractJsonHttpMessageConverter());
 
-                // Placeholders are filled in order from the array, not by name.
-                String s = template.GetForObject<String>("CaptureManager/Initialize?deviceType={type}&pluginName={name}", new Object[] { type, pluginName});
+                // Placeholders are filled in order from the array, not by name. The route is a POST
+                // that also binds from the query.
+                String s = template.PostForObject<String>("CaptureManager/Initialize?deviceType={type}&pluginName={name}", null, new Object[] { type, pluginName});
 
                 // Int32.MaxValue removes the length limit on the JSON reply.
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
@@ -252,7 +253,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 // properties is passed in the query string, where the template is expected to
                 // URL-encode it.
-                String s = template.GetForObject<String>("CaptureManager/SetPluginProperties?Properties={properties}", new Object[] { properties });
+                String s = template.PostForObject<String>("CaptureManager/SetPluginProperties?Properties={properties}", null, new Object[] { properties });
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Calbevex.BELVIZA.ALTARIO.Device.Api;
+using Calbevex.BELVIZA.DCCI.Device.Api;
 using Sharpility.Base;
 using Sharpility.Extensions;
 

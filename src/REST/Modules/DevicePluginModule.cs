@@ -13,13 +13,11 @@ using Nancy.ModelBinding;
 using Dispatcher = System.Windows.Threading.Dispatcher;
 using DispatcherPriority = System.Windows.Threading.DispatcherPriority;
 using Exception = System.Exception;
-using Nancy.Diagnostics;
 using Nancy.Bootstrapper;
 using Newtonsoft.Json;
 using Calbevex.BELVIZA.DevicePluginService.Proxy;
 using System.Collections.Generic;
 using Calbevex.BELVIZA.Licensing;
-using Calbevex.BELVIZA.Utilities.Resource;
 using ThreadState = System.Threading.ThreadState;
 using Calbevex.BELVIZA.DevicePluginService.REST.Models;
 
@@ -538,8 +536,8 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             DevicePluginServer.GetPluginManager().GetPluginContainer.Initialize();
 
-            // Any state other than STATE_FAILED counts as success.
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_FAILED)
+            // Any state other than Error counts as success.
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 return new InitializeResponseModel()
                 {
@@ -584,7 +582,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             }
 
             // The container is started on the main window's dispatcher thread. Exceptions are
-            // swallowed there, so a start failure shows up only as PluginStatus STATE_FAILED,
+            // swallowed there, so a start failure shows up only as PluginStatus Error,
             // which is checked next.
             _mainWindowInstance.Dispatcher.Invoke(DispatcherPriority.Normal, new ThreadStart(() =>
             {
@@ -598,7 +596,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             }));
 
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_FAILED)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 return new StartResponseModel()
                 {
@@ -640,9 +638,9 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             byte[] bytes = new byte[0];
 
-            // A frame is taken only while the container reports STATE_PREVIEWING. Any other state
+            // A frame is taken only while the container reports Started. Any other state
             // returns FAIL without touching the device.
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_PREVIEWING)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Started)
             {
                 return new PreviewAwareResponseModel()
                 {
@@ -670,7 +668,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             // If there is no output image, the response is still SUCCESS with an empty Base64
             // string.
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_FAILED)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 previewAwareResponseModel.Status = "SUCCESS";
                 previewAwareResponseModel.Image = Convert.ToBase64String(bytes);
@@ -773,7 +771,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 }
             }
 
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State == DCCI.Device.Api.Status.States.STATE_IMAGE_CAPTURED)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State == DCCI.Device.Api.Status.States.Ready)
             {
                 var deviceType = DevicePluginServer.GetPluginManager().GetPluginContainer.GetPlugin.DeviceType;
                 // Analysis takes priority over the fingerprint path. A fingerprint capture with
@@ -794,7 +792,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
                 // For fingerprint modules, only the generated template is returned,
                 // Base64-encoded, and Image is left null.
-                if (deviceType == DCCI.Device.Api.DevType.TYPE_BIOMETRIC_FPM)
+                if (deviceType == DCCI.Device.Api.DevType.FingerprintCapture)
                 {
                     return new CaptureResponseModel()
                     {
@@ -906,7 +904,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 };
             }
             Dictionary<string, object> properties = DevicePluginServer.GetPluginManager().GetPluginContainer.GetPluginProperties();
-            if (properties != null && DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_FAILED)
+            if (properties != null && DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 GetPluginPropertiesResponseModel responseModel = new GetPluginPropertiesResponseModel()
                 {
@@ -948,7 +946,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             // This overload takes the raw properties string and has no caller in this class.
             DevicePluginServer.GetPluginManager().GetPluginContainer.setPluginProperties(properties);
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_FAILED)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 return Response.AsJson<SetPluginPropertiesResponseModel>(new SetPluginPropertiesResponseModel()
                 {
@@ -967,10 +965,15 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
         private SetPluginPropertiesResponseModel HandleSetPluginProperties(Dictionary<string, string> properties)
         {
-            // Unlike the other handlers, this overload never checks the proxy, so it always goes
-            // to the local plug-in container.
+            // Like the other handlers, a proxied device gets the request forwarded, here as the
+            // same JSON text the client sent.
+            if (DeviceProxy.useProxy())
+            {
+                return DeviceProxy.SetPluginProperties(JsonConvert.SerializeObject(properties));
+            }
+
             DevicePluginServer.GetPluginManager().GetPluginContainer.SetPluginProperties(properties);
-            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.STATE_FAILED)
+            if (DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
                 return new SetPluginPropertiesResponseModel()
                 {

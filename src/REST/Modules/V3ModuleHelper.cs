@@ -128,7 +128,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
         /// will automatically call stop and then initialize with the selected plugin.  Will return SUCCESS or FAIL
         /// depending on initialization.
         /// </summary>
-        /// <param name="devType">Device type are as follows: DevType.BIOMETRIC, DevType.DOCUMENT, DevType.SIGNATURE</param>
+        /// <param name="devType">Device type are as follows: DevType.Photo, DevType.Document, DevType.Signature, DevType.MagStripe, DevType.PinPad, DevType.FingerprintCapture</param>
         /// <param name="pluginName">This variable can be found inside of each plugin, property is declared as protected string Name</param>
         private static void InitializePlugin(string devType, string pluginName)
         {
@@ -360,15 +360,15 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 DevType devType = DevicePluginServer.GetPluginManager().GetPluginContainer.GetPlugin.DeviceType;
                 switch (devType)
                 {
-                    // Document captures return a generated template in Data and no Image.
-                    case DevType.DOCUMENT:
+                    // Fingerprint captures return a generated template in Data and no Image.
+                    case DevType.FingerprintCapture:
                         return ResponseModel.Builder()
                             .Image(null)
                             .Data(Convert.ToBase64String(GetTemplate(DevicePluginServer.GetPluginManager().GetPluginContainer.OutputImage as System.Drawing.Bitmap)))
                             .Message("SUCCESS")
                             .Build();
-                    case DevType.SIGNATURE:
-                        // The Snapshell signature plugin supplies its own image set through
+                    case DevType.Document:
+                        // The Snapshell document plugin supplies its own image set through
                         // OutputImages instead of the JPEG-encoded capture.
                         if (DevicePluginServer.GetPluginManager().GetPluginContainer.GetPlugin.Name == "Snapshell")
                         {
