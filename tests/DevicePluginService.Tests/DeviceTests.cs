@@ -90,6 +90,20 @@ namespace DevicePluginService.Tests
         }
 
         [Fact]
+        public void AnUnreadableFileLeavesTheContainerInErrorWithTheReason()
+        {
+            string missing = TempFile(".png");
+            DevicePluginContainer container = Open(DevType.Photo, "Photograph from File", missing);
+
+            container.Initialize();
+            container.Start();
+
+            Assert.Equal(Status.States.Error, container.PluginStatus.State);
+            Assert.Contains(Path.GetFileName(missing), container.PluginStatus.Message);
+            Assert.Null(container.OutputImage);
+        }
+
+        [Fact]
         public void FingerprintCaptureTimesOutWhenNoFingerArrives()
         {
             DevicePluginContainer container = Open(DevType.FingerprintCapture, "Demo Finger Capture", TempFile(".png"));
@@ -111,7 +125,8 @@ namespace DevicePluginService.Tests
             DevicePluginContainer container = Open(DevType.Photo, "Photograph from File", "/first.png");
             Assert.Equal("/first.png", container.GetPluginProperties()["InputFile"]);
 
-            container.setPluginProperties("InputFile:/second.png");
+            // The TCP form skips a name the plugin does not have.
+            container.setPluginProperties("Unknown:1,InputFile:/second.png");
             Assert.Equal("InputFile:/second.png", container.getPluginProperties());
 
             container.SetPluginProperties(new List<PropertyModel> { PropertyModel.Builder().Name("inputfile").Value("/third.png").Build() });

@@ -74,7 +74,7 @@ namespace DevicePluginService.Tests
         {
             StartHost();
 
-            HttpResponseMessage plugins = _client.GetAsync(_baseAddress + "plugins?name=Scanner%20X").Result;
+            HttpResponseMessage plugins = _client.GetAsync(_baseAddress + "plugins?deviceType=photo&name=Scanner%20X").Result;
             Assert.Equal(HttpStatusCode.BadRequest, plugins.StatusCode);
             Assert.Equal("'plugin.Name' Scanner X is not supported.", Message(plugins));
 
