@@ -148,7 +148,15 @@ namespace Nancy.Hosting.Self
             }
             catch (Exception)
             {
-                http.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                try
+                {
+                    http.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                }
+                catch (Exception)
+                {
+                    // Closed already, by the listener's own answer or for a client that hung up: only this request ends.
+                    http.Response.Abort();
+                }
             }
             finally
             {

@@ -84,6 +84,22 @@ namespace DevicePluginService.Tests
         }
 
         [Fact]
+        public void ABodylessPostTheListenerAnswersItselfLeavesTheHostServing()
+        {
+            StartHost();
+            var uri = new Uri(_baseAddress);
+            using (var socket = new TcpClient(uri.Host, uri.Port))
+            {
+                // No Content-Length: the listener answers 411 on its own and still hands the request on.
+                var request = Encoding.ASCII.GetBytes("POST " + uri.AbsolutePath + "active-plugin/start HTTP/1.1\r\nHost: " + uri.Authority + "\r\n\r\n");
+                socket.GetStream().Write(request, 0, request.Length);
+                socket.GetStream().Read(new byte[1024], 0, 1024);
+            }
+
+            Assert.Equal(HttpStatusCode.OK, _client.GetAsync(_baseAddress + "ping").Result.StatusCode);
+        }
+
+        [Fact]
         public void InMaModeOnlyARequestWithAValidTokenPasses()
         {
             License.LicenseMode = "MA";
