@@ -114,8 +114,8 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 // log and the restarted process share it.
                 System.IO.File.AppendAllText(System.IO.Path.Combine(Environment.CurrentDirectory, "Calbevex.BELVIZA.DevicePluginService.Recovery.txt"), $"{DateTime.Now:s}  Restart Plugin Service Scheduled at: {restartTime:s}{Environment.NewLine}");
 
-                // The full command line, arguments included, is passed as the program path.
-                ttd.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(Environment.CommandLine, null, Environment.CurrentDirectory));
+                // The program path alone; Main takes no arguments.
+                ttd.Actions.Add(new Microsoft.Win32.TaskScheduler.ExecAction(System.Reflection.Assembly.GetExecutingAssembly().Location, null, Environment.CurrentDirectory));
 
                 // Registering under a fixed name replaces the previous recovery task instead of
                 // adding another.

@@ -193,8 +193,8 @@ namespace Calbevex.BELVIZA.DevicePluginService
                     return null;
                 }
 
-                //~Clip edge bounds
-                right = System.Math.Min(right, AoiImageRect.Width);
+                //~Clip edge bounds - right is the last column inside the AOI, as the rect below includes it
+                right = System.Math.Min(right, AoiImageRect.Width - 1);
 
                 //~Based on what we have, make a rect that is a specified aspect ratio. ~3/4
                 float aspectRatio = (float)AspectRatio.Height / AspectRatio.Width;
@@ -209,13 +209,13 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 int bottom = top + (int)((right - left) * aspectRatio);
 
                 //~Correct bottom by moving down
-                if (bottom > AoiImageRect.Height)
+                if (bottom > AoiImageRect.Height - 1)
                 {
                     // Instead of cutting the bottom, the box is shifted up to keep its height; if
-                    // top reaches 0 the box ends at the AOI bottom and is shorter than the aspect
-                    // ratio asks for.
-                    top = System.Math.Max(0, top - (bottom - AoiImageRect.Height));
-                    bottom = AoiImageRect.Height;
+                    // top reaches 0 the box ends at the AOI's last row and is shorter than the
+                    // aspect ratio asks for.
+                    top = System.Math.Max(0, top - (bottom - AoiImageRect.Height + 1));
+                    bottom = AoiImageRect.Height - 1;
                 }
 
                 //~Compute the entire bounding box

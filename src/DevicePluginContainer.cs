@@ -52,14 +52,16 @@ namespace Calbevex.BELVIZA.DevicePluginService
             get
             {
                 // The getter returns a clone, so each caller owns and must dispose its copy while
-                // the stored result stays intact.
-                if (OutputResult != null)
-                    if (OutputResult.DataElement != null)
-                        if (OutputResult.TypeElement.Equals(Result.DataTypes.Image))
+                // the stored result stays intact. The result is read once, so a result set by
+                // another thread meanwhile is not mixed with this one.
+                Result result = OutputResult;
+                if (result != null)
+                    if (result.DataElement != null)
+                        if (result.TypeElement.Equals(Result.DataTypes.Image))
                         {
                             // The stored element is assumed to be a Bitmap when the type is Image;
                             // any other Image subtype fails the cast.
-                            System.Drawing.Bitmap image = (System.Drawing.Bitmap)OutputResult.DataElement;
+                            System.Drawing.Bitmap image = (System.Drawing.Bitmap)result.DataElement;
                             System.Drawing.Bitmap outputImg = (System.Drawing.Bitmap)image.Clone();
                             return outputImg;
                         }
@@ -94,11 +96,12 @@ namespace Calbevex.BELVIZA.DevicePluginService
         {
             get
             {
-                if (OutputResult != null)
-                    if (OutputResult.DataElement != null)
-                        if (OutputResult.TypeElement.Equals(Result.DataTypes.Text) ||
-                            OutputResult.TypeElement.Equals(Result.DataTypes.Xml))
-                            return OutputResult.DataElement;
+                Result result = OutputResult;
+                if (result != null)
+                    if (result.DataElement != null)
+                        if (result.TypeElement.Equals(Result.DataTypes.Text) ||
+                            result.TypeElement.Equals(Result.DataTypes.Xml))
+                            return result.DataElement;
                 return null;
             }
             set
@@ -215,9 +218,11 @@ namespace Calbevex.BELVIZA.DevicePluginService
         {
             List < Calbevex.BELVIZA.DevicePluginService.REST.Models.PropertyModel > list = new List<Calbevex.BELVIZA.DevicePluginService.REST.Models.PropertyModel>();
 
-            // A null result from GetPluginProperties makes the loop below throw, since failure is
-            // reported only through PluginStatus.
+            // A null result from GetPluginProperties is passed on as null; the failure itself is
+            // reported through PluginStatus.
             var propDict = GetPluginProperties();
+            if (propDict == null)
+                return null;
 
             foreach (KeyValuePair<string, Object> item in propDict)
             {

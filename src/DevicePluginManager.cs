@@ -210,7 +210,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 {
                     var val = p.GetValue(plugin, null);
 
-                    properties.Add(p.Name, val.ToString());
+                    properties.Add(p.Name, val == null ? "" : val.ToString());
                 }
             }
 

@@ -107,14 +107,22 @@ namespace Calbevex.BELVIZA.DevicePluginService
             {
                 if (_listener != null)
                 {
-                    _devicePluginConnectionList[_devicePluginConnectionCount] = new DevicePluginConnection(_listener.EndAcceptSocket(res), _mainWindow);
-                    _devicePluginConnectionList[_devicePluginConnectionCount].Start();
-                    _devicePluginConnectionCount++;
-                    if (_devicePluginConnectionCount == _devicePluginConList)
+                    // Accepting is re-armed even when this connection fails, so later clients are
+                    // still served; on a stopped listener that throws and is logged below.
+                    try
                     {
-                        _devicePluginConnectionCount = 0;
+                        _devicePluginConnectionList[_devicePluginConnectionCount] = new DevicePluginConnection(_listener.EndAcceptSocket(res), _mainWindow);
+                        _devicePluginConnectionList[_devicePluginConnectionCount].Start();
+                        _devicePluginConnectionCount++;
+                        if (_devicePluginConnectionCount == _devicePluginConList)
+                        {
+                            _devicePluginConnectionCount = 0;
+                        }
                     }
-                    _listener.BeginAcceptSocket(OnAccept, null);
+                    finally
+                    {
+                        _listener.BeginAcceptSocket(OnAccept, null);
+                    }
 
                 }
             }

@@ -118,9 +118,9 @@ namespace Calbevex.BELVIZA.DevicePluginService
 				bool started = _pluginStartedEvent.WaitOne(PluginTimeout*1000);
 				_pluginStartedEvent.Reset();
 
-				// Fails only when the wait timed out and the plugin is not Started; a signal
-				// caused by an Error status is not treated as a failure here.
-				if (!started && GetPlugin.State != Status.States.Started)
+				// Fails when the wait timed out and the plugin is not Started, or when the
+				// signal was caused by an Error status.
+				if ((!started && GetPlugin.State != Status.States.Started) || PluginStatus.State == Status.States.Error)
 				{
 					if (PluginStatus.State != Status.States.Error)
 					{

@@ -119,9 +119,9 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 GetPlugin.Start();
                 bool started = _pluginStartedEvent.WaitOne(MagStripe.PluginTimeout * 1000);
                 _pluginStartedEvent.Reset();
-                // Failure is reported only when the wait timed out and the plugin is also not
-                // Started. A signal caused by an Error status therefore passes this check.
-                if (!started && GetPlugin.State != Status.States.Started)
+                // Failure is reported when the wait timed out and the plugin is also not
+                // Started, or when a signal was caused by an Error status.
+                if ((!started && GetPlugin.State != Status.States.Started) || PluginStatus.State == Status.States.Error)
                 {
                     if (PluginStatus.State != Status.States.Error)
                     {

@@ -400,9 +400,6 @@ namespace Calbevex.BELVIZA.DevicePluginService
                    rootCert = GetCertificate(rootCertificate);
 
                 X509Certificate2 cert = GetCertificate(ConfigurationManager.AppSettings["certificate"]);
-                //add cert to store
-                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
 
                 //remove certificate binding to port
                 RemoveCerts();
@@ -410,8 +407,11 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 // This gives the removals time to take effect before the store is checked again.
                 Thread.Sleep(1000);
 
-                // This check uses the store state as it was when the store was opened above,
-                // before RemoveCerts ran.
+                //add cert to store
+                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                // Opened after RemoveCerts, so this check sees the certificate it removed as gone
+                // and imports it again.
+                store.Open(OpenFlags.ReadWrite);
                 if (!store.Certificates.Contains(cert))
                 {
                     

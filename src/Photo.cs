@@ -17,7 +17,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
         #region Fields
 
         /// <summary>
-        /// Seconds to wait for a status callback; 5 gives 5000 ms in WaitOne.
+        /// Seconds to wait for a status callback or for a capture to end; 5 gives 5000 ms in WaitOne.
         /// </summary>
         internal const int PluginTimeout = 5;
         /// <summary>
@@ -113,9 +113,9 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 GetPlugin.Start();
                 bool started = _pluginStartedEvent.WaitOne(Photo.PluginTimeout * 1000);
                 _pluginStartedEvent.Reset();
-                // Treated as a failure only if the wait timed out and the state is also not
-                // Started.
-                if (!started && GetPlugin.State != Status.States.Started)
+                // Treated as a failure if the wait timed out and the state is also not Started,
+                // or if the plugin reported an Error.
+                if ((!started && GetPlugin.State != Status.States.Started) || PluginStatus.State == Status.States.Error)
                 {
                     if (PluginStatus.State != Status.States.Error)
                     {
@@ -155,9 +155,17 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 GetPlugin.Capture(customState);
 
                 // Preview is handled with events. but Capture will wait until capture of new photo is completed.
+                int polls = 0;
                 while (GetPlugin.State == Status.States.Capturing)
                 {
-                    // Polls every 500 ms with no upper bound on the wait.
+                    // Polls every 500 ms for at most PluginTimeout seconds; as in FingerprintCapture,
+                    // a plugin still capturing then is stopped before the timeout status is set.
+                    if (++polls > Photo.PluginTimeout * 2)
+                    {
+                        Stop();
+                        PluginStatus = new Status(Status.States.Error, string.Format(Strings.UnexpectedCaptError, new TimeoutException().Message), null, "FF");
+                        return;
+                    }
                     Thread.Sleep(500);
                 }
             }

@@ -102,8 +102,8 @@ namespace Calbevex.BELVIZA.DevicePluginService
 				bool started = _pluginStartedEvent.WaitOne(PluginTimeout*1000);
 				_pluginStartedEvent.Reset();
 
-				// Fails only on a timeout while the plugin is not Started.
-				if (!started && GetPlugin.State != Status.States.Started)
+				// Fails on a timeout while the plugin is not Started, or when the plugin reported an Error.
+				if ((!started && GetPlugin.State != Status.States.Started) || PluginStatus.State == Status.States.Error)
 				{
 					if (PluginStatus.State != Status.States.Error)
 					{

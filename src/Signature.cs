@@ -121,9 +121,9 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 bool started = _pluginStartedEvent.WaitOne(PluginTimeout*1000);
                 _pluginStartedEvent.Reset();
 
-                // Failure is declared only when no signal arrived and the plugin is still not
-                // Started.
-                if (!started && GetPlugin.State != Status.States.Started)
+                // Failure is declared when no signal arrived and the plugin is still not
+                // Started, or when the plugin reported an Error.
+                if ((!started && GetPlugin.State != Status.States.Started) || PluginStatus.State == Status.States.Error)
                 {
                     if(PluginStatus.State != Status.States.Error)
                     {

@@ -23,10 +23,15 @@ namespace DevicePluginService.Tests
             return photo;
         }
 
-        [Fact]
-        public void CropFramesTheHeadOnAPlainBackdrop()
+        [Theory]
+        [InlineData(110, 90, 80)]
+        // The frame reaches the right edge of the area of interest.
+        [InlineData(180, 90, 90)]
+        // The frame is shifted up from the bottom of the area of interest.
+        [InlineData(100, 210, 100)]
+        public void CropFramesTheHeadOnAPlainBackdrop(int headLeft, int headTop, int headWidth)
         {
-            using (Bitmap photo = Portrait(new Rectangle(110, 90, 80, 110)))
+            using (Bitmap photo = Portrait(new Rectangle(headLeft, headTop, headWidth, 110)))
             {
                 var autoCrop = new AutoPhotoCrop();
 
@@ -34,8 +39,8 @@ namespace DevicePluginService.Tests
 
                 Assert.NotNull(crop);
                 Assert.Equal("", autoCrop.Error);
-                // Wider than the 80 pixel head, narrower than the 240 pixel area of interest, in a 3:4 frame.
-                Assert.InRange(crop.Width, 81, 239);
+                // Wider than the head, narrower than the 240 pixel area of interest, in a 3:4 frame.
+                Assert.InRange(crop.Width, headWidth + 1, 239);
                 Assert.InRange(crop.Height * 3, crop.Width * 4 - 8, crop.Width * 4 + 8);
             }
         }

@@ -24,10 +24,50 @@ namespace DevicePluginService.Tests
         internal static DevicePluginContainer Open(DevType type, string pluginName, string inputFile)
         {
             ICaptureDevice plugin = Plugins.GetDevicePluginsWOCaching(type).Single(p => p.Name == pluginName);
-            Type containerType = typeof(DevicePluginContainer).Assembly.GetType("Calbevex.BELVIZA.DevicePluginService." + type);
-            var container = (DevicePluginContainer)Activator.CreateInstance(containerType, plugin);
+            DevicePluginContainer container = Container(type, plugin);
             container.SetPluginProperties(new Dictionary<string, string> { { "InputFile", inputFile } });
             return container;
+        }
+
+        private static DevicePluginContainer Container(DevType type, ICaptureDevice plugin)
+        {
+            Type containerType = typeof(DevicePluginContainer).Assembly.GetType("Calbevex.BELVIZA.DevicePluginService." + type);
+            return (DevicePluginContainer)Activator.CreateInstance(containerType, plugin);
+        }
+
+        /// <summary>
+        /// A plugin that reports the given state when started and, once capturing, never finishes.
+        /// </summary>
+        private class ScriptedDevice : ICaptureDevice
+        {
+            private readonly Status.States _startState;
+
+            public ScriptedDevice(Status.States startState)
+            {
+                _startState = startState;
+            }
+
+            public string Name => "Scripted";
+            public DevType DeviceType => DevType.Photo;
+            public Dictionary<string, object> Parameters { get; } = new Dictionary<string, object>();
+            public Status.States State { get; set; }
+            public string Error { get; set; }
+            public statusDelegate StatusDelegate { get; set; }
+            public previewResultDelegate PreviewResultDelegate { get; set; }
+            public capturedResultDelegate CapturedResultDelegate { get; set; }
+            public bool Terminated { get; private set; }
+
+            public void Initialize(Dictionary<string, object> parameters) => Report(Status.States.Initialized);
+            public void Start() => Report(_startState);
+            public void Capture(Dictionary<string, object> customState) => Report(Status.States.Capturing);
+            public void Stop() { }
+            public void Terminate() => Terminated = true;
+
+            private void Report(Status.States state)
+            {
+                State = state;
+                StatusDelegate(new Status(state, "reported " + state, null, "FF"));
+            }
         }
 
         internal static string TempFile(string extension)
@@ -104,6 +144,35 @@ namespace DevicePluginService.Tests
         }
 
         [Fact]
+        public void APinPadThatReportsAnErrorWhileStartingIsStoppedAndReleased()
+        {
+            var plugin = new ScriptedDevice(Status.States.Error);
+            DevicePluginContainer container = Container(DevType.PinPad, plugin);
+
+            container.Initialize();
+            container.Start();
+
+            Assert.Equal(Status.States.Error, container.PluginStatus.State);
+            Assert.Equal("reported Error", container.PluginStatus.Message);
+            Assert.Null(container.GetPlugin);
+            Assert.True(plugin.Terminated);
+        }
+
+        [Fact]
+        public void APhotoCaptureThatNeverEndsTimesOut()
+        {
+            var plugin = new ScriptedDevice(Status.States.Started);
+            DevicePluginContainer container = Container(DevType.Photo, plugin);
+            container.Initialize();
+            container.Start();
+
+            Assert.True(System.Threading.Tasks.Task.Run(() => container.Capture()).Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(Status.States.Error, container.PluginStatus.State);
+            Assert.Null(container.GetPlugin);
+            Assert.True(plugin.Terminated);
+        }
+
+        [Fact]
         public void FingerprintCaptureTimesOutWhenNoFingerArrives()
         {
             DevicePluginContainer container = Open(DevType.FingerprintCapture, "Demo Finger Capture", TempFile(".png"));
@@ -133,6 +202,11 @@ namespace DevicePluginService.Tests
             PropertyModel property = Assert.Single(container.GetPluginPropertyModel());
             Assert.Equal("InputFile", property.Name);
             Assert.Equal("/third.png", property.Value);
+
+            // With no plugin left, the model is null and the failure is in the status.
+            container.Stop();
+            Assert.Null(container.GetPluginPropertyModel());
+            Assert.Equal(Status.States.Error, container.PluginStatus.State);
         }
     }
 }

@@ -260,7 +260,8 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                     Thread t = new Thread(() =>
                     {
                         // The loop runs until Initialize, Start, Stop or Capture sets
-                        // _previewStop. Nothing in this file resets _previewStop to false.
+                        // _previewStop, or a frame throws. Nothing in this file resets
+                        // _previewStop to false.
                         while (_previewStop == false)
                         {
                             bool innerLockTaken = false;
@@ -271,6 +272,17 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                                 // loop while a frame is still being written.
                                 Monitor.Enter(_previewLock, ref innerLockTaken);
                                 _previewResponse = HandlePreview(analyzePhoto);
+                            }
+                            catch (Exception e)
+                            {
+                                // As for the first frame, a failure is stored as the FAIL model
+                                // and the loop ends, so the next Preview request tries again.
+                                _previewResponse = new PreviewAwareResponseModel()
+                                {
+                                    Status = "FAIL",
+                                    Message = e.Message
+                                };
+                                break;
                             }
                             finally
                             {
@@ -661,8 +673,9 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 if (analyzePhoto)
                 {
                     // The analysis gets a clone, so the Preface work does not share the
-                    // container's live image.
-                    previewAwareResponseModel = Analyze((Image)DevicePluginServer.GetPluginManager().GetPluginContainer.OutputImage.Clone());
+                    // container's live image; the clone is disposed afterwards.
+                    using (Image clone = (Image)DevicePluginServer.GetPluginManager().GetPluginContainer.OutputImage.Clone())
+                        previewAwareResponseModel = Analyze(clone);
                 }
             }
 
@@ -753,6 +766,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                         ms.Close();
                         bytes = ms.ToArray();
                     }
+                    image.Dispose();
                 }
 
                 PreviewAwareResponseModel previewAwareResponseModel = new PreviewAwareResponseModel();
@@ -761,12 +775,13 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 {
                     // The analysis always uses the full uncropped image, even when the returned
                     // image is the crop.
-                    previewAwareResponseModel = Analyze((Image)DevicePluginServer.GetPluginManager().GetPluginContainer.OutputImage.Clone());
+                    using (Image clone = (Image)DevicePluginServer.GetPluginManager().GetPluginContainer.OutputImage.Clone())
+                        previewAwareResponseModel = Analyze(clone);
                     isFace = previewAwareResponseModel.IsFace;
                     isCompliant = previewAwareResponseModel.IsCompliant;
                     message = previewAwareResponseModel.Message;
                     // This cast assumes Analyze stores an AwareAnalysisResult in AwareData, which
-                    // the Analyze method in this class always does.
+                    // the Analyze method in this class does when it finds a face (null otherwise).
                     awareData = (AwareAnalysisResult)previewAwareResponseModel.AwareData;
                 }
             }
@@ -1061,7 +1076,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
                 // The image is re-encoded as JPEG before it is passed to Preface, whatever format
                 // the capture produced.
-                byte[] bytes = bitmap.ToBytes(ImageFormat.Jpeg, false, 96);
+                byte[] bytes = bitmap.ToBytes(ImageFormat.Jpeg, true, 96);
 
                 preface.SetImageFormatted(bytes, 0);
 
@@ -1069,9 +1084,18 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 {
                     isFace = true;
                 }
+                else
+                {
+                    // With no face there is nothing to measure, so only IsFace false is reported.
+                    return new PreviewAwareResponseModel()
+                    {
+                        Status = "SUCCESS",
+                        Message = "No face found",
+                        IsFace = isFace,
+                        IsCompliant = isCompliant
+                    };
+                }
 
-                // Face 0 is read even when the count is zero. In that case any exception goes out
-                // to the caller, and IsFace is never reported as false.
                 face = preface.GetFace(0);
 
                 var profileFromFile = File.ReadAllBytes(ProfileFilePath);
@@ -1150,7 +1174,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
                 var bitmap = new Bitmap(image);
 
-                byte[] bytes = bitmap.ToBytes(ImageFormat.Jpeg, false, 96);
+                byte[] bytes = bitmap.ToBytes(ImageFormat.Jpeg, true, 96);
 
                 preface.SetImageFormatted(bytes, 0);
 
