@@ -170,7 +170,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 
                 try
                 {
-                    properties = GetPluginProperties(device, (Dictionary<string, object>)device.Parameters);
+                    properties = GetPluginProperties(device, device.Parameters);
                 }
                 catch(Exception ex)
                 {

@@ -45,7 +45,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 
 				Log.WriteInformation("Begin Initialize():getPlugin.Parameters");
 
-				GetPlugin.Initialize((Dictionary<string, object>)GetPlugin.Parameters);
+				GetPlugin.Initialize(GetPlugin.Parameters);
 				Log.WriteInformation("Begin Initialize():_pluginStartedEvent.WaitOne()");
 
 				// Released by StatusDel on Initialized, Started or Error, so an error report ends

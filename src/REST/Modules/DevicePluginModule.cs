@@ -1068,9 +1068,9 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 // Analyze and Crop must use the same detection settings so both look at the same
                 // face. Size is given as 0.1 to 1, with sensitivity 0.7 and granularity 0.2.
                 preface.SetFaceDetectionMode(Preface.FaceDetectionMode.FD_MODE_CENTERED);
-                preface.SetFaceDetectionSize((double)0.1, (double)1);
-                preface.SetFaceDetectionSensitivity((double)0.7);
-                preface.SetFaceDetectionGranularity((double)0.2);
+                preface.SetFaceDetectionSize(0.1, 1.0);
+                preface.SetFaceDetectionSensitivity(0.7);
+                preface.SetFaceDetectionGranularity(0.2);
 
                 var bitmap = new Bitmap(image);
 
@@ -1168,9 +1168,9 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 preface = new Preface();
 
                 preface.SetFaceDetectionMode(Preface.FaceDetectionMode.FD_MODE_CENTERED);
-                preface.SetFaceDetectionSize((double)0.1, (double)1);
-                preface.SetFaceDetectionSensitivity((double)0.7);
-                preface.SetFaceDetectionGranularity((double)0.2);
+                preface.SetFaceDetectionSize(0.1, 1.0);
+                preface.SetFaceDetectionSensitivity(0.7);
+                preface.SetFaceDetectionGranularity(0.2);
 
                 var bitmap = new Bitmap(image);
 
