@@ -152,8 +152,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
                 // Int32.MaxValue removes the length limit on the JSON reply.
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                InitializeResponseModel ret = serializer.Deserialize<InitializeResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<InitializeResponseModel>(s);
             }
             catch (Exception e)
             {
@@ -172,8 +171,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                StartResponseModel ret = serializer.Deserialize<StartResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<StartResponseModel>(s);
             }
             catch (Exception e)
             {
@@ -194,8 +192,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                PreviewAwareResponseModel ret = serializer.Deserialize<PreviewAwareResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<PreviewAwareResponseModel>(s);
             }
             catch (Exception e)
             {
@@ -215,8 +212,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                CaptureResponseModel ret = serializer.Deserialize<CaptureResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<CaptureResponseModel>(s);
             }
             catch (Exception e)
             {
@@ -235,8 +231,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                StopResponseModel ret = serializer.Deserialize<StopResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<StopResponseModel>(s);
             }
             catch (Exception e)
             {
@@ -257,8 +252,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                SetPluginPropertiesResponseModel ret = serializer.Deserialize<SetPluginPropertiesResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<SetPluginPropertiesResponseModel>(s);
             }
             catch (Exception e)
             {
@@ -277,8 +271,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.Proxy
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer(null, false, Int32.MaxValue, JsonSettings.MaxRecursions, JsonSettings.RetainCasing, JsonSettings.ISO8601DateFormat);
 
-                GetPluginPropertiesResponseModel ret = serializer.Deserialize<GetPluginPropertiesResponseModel>(s);
-                return (ret);
+                return serializer.Deserialize<GetPluginPropertiesResponseModel>(s);
             }
             catch (Exception e)
             {
