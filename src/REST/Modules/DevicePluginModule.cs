@@ -117,17 +117,15 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             try
             {
-                GetPluginsResponseModel responseModel = HandleGetPlugins(deviceType, primaryCall);
-                return responseModel;
+                return HandleGetPlugins(deviceType, primaryCall);
             }
             catch (Exception ex)
             {
-                GetPluginsResponseModel responseModel = new GetPluginsResponseModel()
+                return new GetPluginsResponseModel()
                     {
                         Status = "FAIL",
                         Message = ex.Message
                     };
-                return responseModel;
             }
         }
 
@@ -221,8 +219,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 _previewStop = true;
             }
 
-            StartResponseModel responseModel = HandleStart();
-            return responseModel;
+            return HandleStart();
         }
 
         private PreviewAwareResponseModel Preview()
@@ -236,12 +233,11 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 }
                 catch (Exception e)
                 {
-                    PreviewAwareResponseModel responseModel = new PreviewAwareResponseModel()
+                    return new PreviewAwareResponseModel()
                     {
                         Status = "FAIL",
                         Message = e.Message
                     };
-                    return responseModel;
                 }
             }
 
@@ -330,12 +326,11 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             SetPluginPropertiesResponseModel responseModel = null;
             if (requestModel.Properties == null || requestModel.Properties.Length == 0)
             {
-                responseModel = new SetPluginPropertiesResponseModel()
+                return new SetPluginPropertiesResponseModel()
                 {
                     Status = "FAIL",
                     Message = "Missing properties"
                 };
-                return responseModel;
             }
             // The Properties string must be a flat JSON object of string values. A deserialization
             // error here is outside the try block and is not turned into a FAIL response.
@@ -364,8 +359,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 _previewStop = true;
             }
 
-            StopResponseModel responseModel = HandleStop();
-            return responseModel;
+            return HandleStop();
         }
 
         private IResponseModel Capture()
@@ -379,12 +373,11 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 }
                 catch (Exception e)
                 {
-                    CaptureResponseModel responseModel = new CaptureResponseModel()
+                    return new CaptureResponseModel()
                     {
                         Status = "FAIL",
                         Message = e.Message
                     };
-                    return responseModel;
                 }
             }
 
@@ -403,12 +396,11 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 }
                 catch (Exception e)
                 {
-                    CaptureResponseModel responseModel = new CaptureResponseModel()
+                    return new CaptureResponseModel()
                     {
                         Status = "FAIL",
                         Message = e.Message
                     };
-                    return responseModel;
                 }
             }
 
@@ -439,22 +431,19 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
             if (exp != null)
             {
-                IResponseModel responseModel = new CaptureResponseModel()
+                return new CaptureResponseModel()
                 {
                     Status = "FAIL",
                     Message = exp.Message
                 };
-                return responseModel;
             }
             else
             {
-                IResponseModel responseModel = new CaptureResponseModel()
+                return new CaptureResponseModel()
                 {
                     Status = "FAIL",
                     Message = "Unexpected error, no error message"
                 };
-
-                return responseModel;
             }
         }
 
@@ -518,8 +507,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    InitializeResponseModel responseModel = DeviceProxy.Initialize(devType, pluginName);
-                    return responseModel;
+                    return DeviceProxy.Initialize(devType, pluginName);
                 }
                 catch (Exception)
                 {
@@ -579,8 +567,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    StartResponseModel responseModel = DeviceProxy.Start();
-                    return responseModel;
+                    return DeviceProxy.Start();
                 }
                 catch (Exception)
                 {
@@ -634,8 +621,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    PreviewAwareResponseModel responseModel = DeviceProxy.Preview(analyzePhoto);
-                    return responseModel;
+                    return DeviceProxy.Preview(analyzePhoto);
                 }
                 catch (Exception)
                 {
@@ -703,8 +689,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    IResponseModel responseModel = DeviceProxy.Capture(autoCrop);
-                    return responseModel;
+                    return DeviceProxy.Capture(autoCrop);
                 }
                 catch (Exception)
                 {
@@ -849,8 +834,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 bitmapArray = ws.ToArray();
             }
             IDSTemplate idsTemplate = new IDSTemplate();
-            var templateData = idsTemplate.GenerateTemplate(bitmapArray);
-            return templateData;
+            return idsTemplate.GenerateTemplate(bitmapArray);
         }
 
         private GetPluginsResponseModel HandleGetPlugins(string deviceType, bool primaryCall)
@@ -878,8 +862,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    StopResponseModel responseModel = DeviceProxy.Stop();
-                    return responseModel;
+                    return DeviceProxy.Stop();
                 }
                 catch (Exception)
                 {
@@ -905,8 +888,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    GetPluginPropertiesResponseModel responseModel = DeviceProxy.GetPluginProperties();
-                    return responseModel;
+                    return DeviceProxy.GetPluginProperties();
                 }
                 catch (Exception)
                 {
@@ -921,22 +903,19 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             Dictionary<string, object> properties = DevicePluginServer.GetPluginManager().GetPluginContainer.GetPluginProperties();
             if (properties != null && DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.State != DCCI.Device.Api.Status.States.Error)
             {
-                GetPluginPropertiesResponseModel responseModel = new GetPluginPropertiesResponseModel()
+                return new GetPluginPropertiesResponseModel()
                 {
                     Status = "SUCCESS",
                     Message = "",
                     Properties = properties
                 };
-                return responseModel;
             }
 
-            GetPluginPropertiesResponseModel error = new GetPluginPropertiesResponseModel()
+            return new GetPluginPropertiesResponseModel()
             {
                 Status = "FAIL",
                 Message = DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.Message
             };
-
-            return error;
         }
 
         private Response HandleSetPluginProperties(string properties)
@@ -945,8 +924,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 try
                 {
-                    SetPluginPropertiesResponseModel responseModel = DeviceProxy.SetPluginProperties(properties);
-                    return Response.AsJson<SetPluginPropertiesResponseModel>(responseModel, HttpStatusCode.OK);
+                    return Response.AsJson<SetPluginPropertiesResponseModel>(DeviceProxy.SetPluginProperties(properties), HttpStatusCode.OK);
                 }
                 catch (Exception)
                 {
@@ -969,13 +947,11 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                 }, HttpStatusCode.OK);
             }
 
-            SetPluginPropertiesResponseModel setPluginPropertiesResponseModel = new SetPluginPropertiesResponseModel()
+            return Response.AsJson<SetPluginPropertiesResponseModel>(new SetPluginPropertiesResponseModel()
             {
                 Status = "FAIL",
                 Message = DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.Message
-            };
-
-            return Response.AsJson<SetPluginPropertiesResponseModel>(setPluginPropertiesResponseModel, HttpStatusCode.OK);
+            }, HttpStatusCode.OK);
         }
 
         private SetPluginPropertiesResponseModel HandleSetPluginProperties(Dictionary<string, string> properties)

@@ -425,8 +425,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             }
 
             IDSTemplate ids = new IDSTemplate();
-            byte[] template = ids.GenerateTemplate(image);
-            return template;
+            return ids.GenerateTemplate(image);
         }
         
         /// <summary>
@@ -481,9 +480,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
 
                 ActivePluginStartPost();
 
-                BaseResponseModel result = ActivePluginCapturePost();
-
-                return result;
+                return ActivePluginCapturePost();
             }
             catch (Exception)
             {
