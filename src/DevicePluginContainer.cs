@@ -62,8 +62,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                             // The stored element is assumed to be a Bitmap when the type is Image;
                             // any other Image subtype fails the cast.
                             System.Drawing.Bitmap image = (System.Drawing.Bitmap)result.DataElement;
-                            System.Drawing.Bitmap outputImg = (System.Drawing.Bitmap)image.Clone();
-                            return outputImg;
+                            return (System.Drawing.Bitmap)image.Clone();
                         }
                 return null;
             }
@@ -234,7 +233,6 @@ namespace Calbevex.BELVIZA.DevicePluginService
 
         public Dictionary<string, Object> GetPluginProperties()
         {
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
             Dictionary<string, Object> list = new Dictionary<string, Object>();
 
 

@@ -229,8 +229,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 						Bitmap tempImage = (Bitmap)result.DataElement;
 						// The clone is kept so the container's image does not depend on the
 						// plugin's bitmap.
-						Bitmap image = (Bitmap)tempImage.Clone();
-						OutputImage = image;
+						OutputImage = (Bitmap)tempImage.Clone();
 					}
 				}
 				catch (Exception)
@@ -249,8 +248,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 			{
 				//  return image
 				Bitmap tempImage = (Bitmap)result.DataElement;
-				Bitmap image = (Bitmap)tempImage.Clone();
-				OutputImage = image;
+				OutputImage = (Bitmap)tempImage.Clone();
 			}
 		}
 	}

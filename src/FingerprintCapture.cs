@@ -44,8 +44,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
 				try
 				{
 					// If a personalized timeout exist
-					int timeout = int.Parse(ConfigurationManager.AppSettings["CaptureTimeout"]);
-					PluginCaptureTimeout = timeout;
+					PluginCaptureTimeout = int.Parse(ConfigurationManager.AppSettings["CaptureTimeout"]);
 				}
 				catch (Exception)
 				{

@@ -226,8 +226,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 var bmp = (Bitmap)result.DataElement;
                 // A clone is stored so OutputImage does not depend on the Bitmap instance the
                 // plugin passed in.
-                var cap = (Bitmap)bmp.Clone();
-                OutputImage = cap;
+                OutputImage = (Bitmap)bmp.Clone();
 
             }
         }
@@ -239,8 +238,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
             if (result != null && result.DataElement != null)
             {
                 var bmp = (Bitmap)result.DataElement;
-                var img = (Bitmap)bmp.Clone();
-                OutputImage = img;
+                OutputImage = (Bitmap)bmp.Clone();
             }
         }
 

@@ -237,8 +237,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                     Bitmap output = (Bitmap)result.DataElement;
                     // The bitmap is cloned so the container keeps its own copy independent of the
                     // one the plugin passed in.
-                    Bitmap clip = (Bitmap)output.Clone();
-                    OutputImage = clip;
+                    OutputImage = (Bitmap)output.Clone();
                 }
                 else if (result.TypeElement == Result.DataTypes.DeviceCapturedData)
                 {
@@ -261,8 +260,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                     Bitmap output = (Bitmap)result.DataElement;
                     // Previews overwrite the same OutputImage that capture uses, so the latest
                     // frame always wins.
-                    Bitmap clip = (Bitmap)output.Clone();
-                    OutputImage = clip;
+                    OutputImage = (Bitmap)output.Clone();
                 }
                 else if (result.TypeElement == Result.DataTypes.DeviceCapturedData)
                 {
