@@ -182,7 +182,7 @@ namespace Calbevex.BELVIZA.DevicePluginService
                 Task.Run(task);
 
                 // WaitOne
-                bool started = _pluginStartedEvent.WaitOne(PluginCaptureTimeout == -1 ? -1 : PluginCaptureTimeout*1000);
+                bool started = _pluginStartedEvent.WaitOne(PluginCaptureTimeout == Timeout.Infinite ? Timeout.Infinite : PluginCaptureTimeout*1000);
                 _pluginStartedEvent.Reset();
 
                 // Timeout detected
