@@ -186,7 +186,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
                     throw new Exception(DevicePluginServer.GetPluginManager().GetPluginContainer.PluginStatus.Message);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -453,7 +453,7 @@ namespace Calbevex.BELVIZA.DevicePluginService.REST.Modules
             {
                 DevicePluginServer.GetPluginManager().GetPluginContainer.Stop();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
